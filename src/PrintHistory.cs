@@ -141,6 +141,7 @@ namespace BridaVia
             lock (Sync)
             {
                 Entries.Clear();
+                _logRead = false;
                 try
                 {
                     if (File.Exists(LogPath))
@@ -151,6 +152,7 @@ namespace BridaVia
                             if (e != null) Entries.Add(e);
                         }
                     }
+                    _logRead = true;
                 }
                 catch { }
                 // Only the newest MaxEntries lines are kept; the oldest are dropped from the start
@@ -158,7 +160,8 @@ namespace BridaVia
                 if (Entries.Count > MaxEntries)
                     Entries.RemoveRange(0, Entries.Count - MaxEntries);
                 // The log file is rewritten from the trimmed list, so it also shrinks to at most
-                // MaxEntries lines and loses unreadable lines.
+                // MaxEntries lines and loses unreadable lines; a log that could not be read is
+                // left as it is (Rewrite skips it).
                 Rewrite();
             }
             Cleanup();
@@ -223,6 +226,10 @@ namespace BridaVia
 
         private static int _addsSinceMaintenance;
 
+        // False while historia.log could not be read at Init: the list then lacks its older lines,
+        // so Rewrite must not replace the file with it (Add only appends to it).
+        private static bool _logRead = true;
+
         public static List<HistoryEntry> Snapshot()
         {
             lock (Sync) { return new List<HistoryEntry>(Entries); }
@@ -233,6 +240,7 @@ namespace BridaVia
             lock (Sync)
             {
                 Entries.Clear();
+                _logRead = true;
                 try
                 {
                     if (File.Exists(LogPath)) File.Delete(LogPath);
@@ -276,6 +284,7 @@ namespace BridaVia
 
         private static void Rewrite()
         {
+            if (!_logRead) return;
             try
             {
                 Directory.CreateDirectory(Config.Folder);

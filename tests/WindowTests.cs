@@ -90,6 +90,10 @@ namespace BridaVia.Tests
             Config config = Stand.Fresh();
             byte[] zpl = Encoding.ASCII.GetBytes("^XA^FDponownie^FS^XZ");
             PrintService.Print(config, "zpl", zpl, null, 1, "etykieta", "sklep");
+            // A start that cannot read historia.log leaves the file as it is for the next start.
+            using (new FileStream(PrintHistory.LogPath, FileMode.Open, FileAccess.Read, FileShare.Write))
+                PrintHistory.Init(config);
+            PrintHistory.Init(config);
             using (HistoryForm form = new HistoryForm(config))
             {
                 form.Show();
