@@ -267,10 +267,9 @@ namespace BridaVia
                 if (m.Name != name) continue;
                 if (m.IsGenericMethodDefinition != generic) continue;
                 var ps = m.GetParameters();
-                // Both branches give the same value, so only the parameter count is compared; the
-                // first public method with the right name and count wins.
-                int expected = m.IsStatic ? ps.Length : ps.Length;
-                if (expected != parameterCount) continue;
+                // Only the parameter count is compared; the first public method with the right name
+                // and count wins.
+                if (ps.Length != parameterCount) continue;
                 return m;
             }
             throw new Exception("Nie znaleziono metody " + type.Name + "." + name);
