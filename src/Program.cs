@@ -19,7 +19,7 @@ namespace BridaVia
         {
             // Uruchomienie po aktualizacji: argument "--po-aktualizacji" i poprzednia wersja.
             // Stara instancja może jeszcze chwilę trzymać zamek, więc czekamy na niego dłużej.
-            bool afterUpdate = args.Length > 0 && args[0] == "--po-aktualizacji";
+            bool afterUpdate = args.Length > 0 && args[0] == UpdateManager.UpdatedArg;
             string updatedFrom = afterUpdate && args.Length > 1 ? args[1] : "";
 
             _mutex = new Mutex(false, MutexName);

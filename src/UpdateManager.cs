@@ -61,7 +61,7 @@ namespace BridaVia
         {
             try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
             // Added separately, so systems without this protocol still keep TLS 1.2.
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)0x3000; } catch { } // Tls13, jeśli system go obsługuje
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch { } // jeśli system go obsługuje
         }
 
         // ------------------------------------------------------------------ manifest
@@ -391,7 +391,7 @@ namespace BridaVia
             // Network errors during scheduled checks are neither logged nor shown, since they are
             // expected when offline.
             if (manual || !networkError)
-                PrintService.LogUpdate("BŁĄD", versions, ex.Message);
+                PrintService.LogUpdate(HistoryEntry.StatusError, versions, ex.Message);
 
             if (manual || info != null)
                 Say("Aktualizacja nie powiodła się: " + ex.Message, true);
