@@ -183,12 +183,12 @@ namespace BridaVia
                             {
                                 // The WinRT output stream is released for every page, whether
                                 // rendering succeeded or not.
-                                var d1 = outRa as IDisposable; if (d1 != null) d1.Dispose();
+                                var disposableOut = outRa as IDisposable; if (disposableOut != null) disposableOut.Dispose();
                             }
                         }
                         finally
                         {
-                            var d2 = page as IDisposable; if (d2 != null) d2.Dispose();
+                            var disposablePage = page as IDisposable; if (disposablePage != null) disposablePage.Dispose();
                         }
                     }
                 }
